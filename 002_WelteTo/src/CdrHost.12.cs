@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+
+namespace WelteTo
+{
+    public sealed partial class CdrHost
+    {
+        /// <summary>
+        /// Right is Left plus Width, so Left 10 and Width 50 give Right 60; Y is the box bottom.
+        /// </summary>
+        private static List<Line> Baselines(dynamic story)
+        {
+            var lines = new List<Line>();
+            foreach (dynamic sub in story.Baselines.SubPaths)
+            {
+                dynamic box = sub.BoundingBox;
+                lines.Add(new Line { Left = (double)box.Left, Right = (double)box.Left + (double)box.Width, Y = (double)box.Bottom });
+            }
+            return lines;
+        }
+
+        private static void CollectText(object shape, List<object> output)
+        {
+            // Tested before the type, so a hidden or locked object inside a group rejects the
+            // whole selection.
+            if (!(bool)((dynamic)shape).Visible || (bool)((dynamic)shape).Locked)
+            {
+                throw new Exception("选区含隐藏或锁定对象，请先解锁。");
+            }
+            int type = (int)((dynamic)shape).Type;
+            if (type == 7)
+            {
+                if (((dynamic)shape).PowerClip != null)
+                {
+                    throw new Exception("请只选择可编辑文本框，不能包含图框精确剪裁。");
+                }
+                foreach (dynamic child in ((dynamic)shape).Shapes)
+                {
+                    CollectText(child, output);
+                }
+            }
+            else if (type == 6)
+            {
+                int id = (int)((dynamic)shape).StaticID;
+                // Matched by StaticID, so a frame reached twice is kept once.
+                foreach (object existing in output)
+                {
+                    if (id == (int)((dynamic)existing).StaticID)
+                    {
+                        return;
+                    }
+                }
+                output.Add(shape);
+            }
+            else
+            {
+                throw new Exception("请只选择可编辑文本框，不能包含转曲路径、图片或其他对象。");
+            }
+        }
+    }
+}
