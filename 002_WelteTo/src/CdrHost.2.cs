@@ -16,7 +16,6 @@ namespace WelteTo
         private readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
         private readonly Dictionary<string, Snapshot> snapshots = new Dictionary<string, Snapshot>();
         private string step = ""; // 当前步骤，给报错定位用
-        private readonly Dictionary<string, bool> keepsFont = new Dictionary<string, bool>();
         public CdrHost(string host, int parentPid)
         {
             hostExecutable = Path.GetFullPath(host);

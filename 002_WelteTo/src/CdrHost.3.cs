@@ -15,7 +15,7 @@ namespace WelteTo
     public sealed partial class CdrHost
     {
         /// <summary>Returns the CorelDRAW application object, launching it if needed.</summary>
-        private object App()
+        private dynamic App()
         {
             if (app != null)
             {

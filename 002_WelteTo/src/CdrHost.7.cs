@@ -2,7 +2,7 @@ using System;
 
 namespace WelteTo
 {
-    public sealed class CdrHost
+    public sealed partial class CdrHost
     {
         private static void Blacken(dynamic shape, dynamic black)
         {

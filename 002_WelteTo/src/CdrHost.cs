@@ -14,11 +14,18 @@ namespace WelteTo
                           NoLanguage = 0, DefaultCharSet = 1;
         private readonly string hostExecutable;
         private readonly int major, parent;
-        private object app;
-        private Dictionary<string, CdrFace> faces;
+        private dynamic app;
 
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool GlobalMemoryStatusEx(ref MemoryStatus status);
+
+        // MEMORYSTATUSEX, as GlobalMemoryStatusEx fills it.
+        [StructLayout(LayoutKind.Sequential)]
+        private struct MemoryStatus
+        {
+            public uint Length, MemoryLoad;
+            public ulong TotalPhys, AvailPhys, TotalPageFile, AvailPageFile, TotalVirtual, AvailVirtual, AvailExtendedVirtual;
+        }
 
         [DllImport("user32.dll")]
         private static extern uint GetWindowThreadProcessId(IntPtr window, out uint process);

@@ -23,7 +23,7 @@ namespace WelteTo
 
         private sealed class Leaf
         {
-            public object Shape;
+            public dynamic Shape;
             public double[] Box;
             /// <summary>
             /// Starts empty rather than null, so parts can be added without a check.
@@ -54,8 +54,8 @@ namespace WelteTo
 
         private sealed class Source
         {
-            public object Shape;
-            public object Story;
+            public dynamic Shape;
+            public dynamic Story;
             public string Text;
             public List<Line> Lines;
             public double[] Box;
