@@ -145,22 +145,22 @@ internal sealed class Panel:Form {
             Func<object,string> brief=delegate(object v){
                 // Keeps the first five candidates as "name|family 0.873", joined by two spaces.
                 return string.Join("  ",System.Linq.Enumerable.Select(System.Linq.Enumerable.Take(System.Linq.Enumerable.Cast<object>((System.Collections.IEnumerable)v),5),delegate(object o){
-                    var d=(Dictionary<string,object>)o;return Json.String(d,"name")+"|"+Json.String(d,"family")+" "+Convert.ToDouble(d["similarity"]).ToString("0.000",System.Globalization.CultureInfo.InvariantCulture);}));
+                    var d=(Dictionary<string,object>)o;return Json.String(d,"name")+"|"+Json.String(d,"family")+" "+Convert.ToDouble(d["score"]).ToString("0.000",System.Globalization.CultureInfo.InvariantCulture);}));
             };
-            sb.AppendLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+" 1.1.7 fonts="+dict["resolvedFonts"]+"/"+dict["requestedFonts"]+" seconds="+elapsed.TotalSeconds.ToString("0.0")+(request.ContainsKey("photo")?" photo":""));
-            foreach(Dictionary<string,object> row in Json.Array(dict,"rows")){
+            sb.AppendLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+" 1.1.7 fonts="+dict["resolved"]+"/"+dict["requested"]+" seconds="+elapsed.TotalSeconds.ToString("0.0")+(request.ContainsKey("photo")?" photo":""));
+            foreach(Dictionary<string,object> row in Json.Array(dict,"lines")){
                 // A row index past the request's lines logs empty text.
                 int index=Convert.ToInt32(row["index"]);string line=index<lines.Length?Json.String((Dictionary<string,object>)lines[index],"text"):"";
-                sb.AppendLine(" ["+index+"] "+line+" compared="+row["compared"]);
+                sb.AppendLine(" ["+index+"] "+line+" compared="+row["count"]);
                 sb.AppendLine("   "+brief(row["candidates"]));
                 object parts;
-                if(row.TryGetValue("parts",out parts)&&parts!=null)
+                if(row.TryGetValue("segments",out parts)&&parts!=null)
                 {
                     foreach(Dictionary<string,object> part in (System.Collections.IEnumerable)parts)
                     {
                         object main,mainScore;
-                        part.TryGetValue("main",out main);part.TryGetValue("mainSimilarity",out mainScore);
-                        sb.AppendLine("   part "+Json.String(part,"script")+(Equals(main,true)?" main":"")+" \""+Json.String(part,"text")+"\""+(mainScore!=null?" mainSimilarity="+Convert.ToDouble(mainScore).ToString("0.000",System.Globalization.CultureInfo.InvariantCulture):"")+": "+brief(part["candidates"]));
+                        part.TryGetValue("currentFontOnly",out main);part.TryGetValue("scoreWithCurrentFont",out mainScore);
+                        sb.AppendLine("   part "+Json.String(part,"script")+(Equals(main,true)?" main":"")+" \""+Json.String(part,"text")+"\""+(mainScore!=null?" mainSimilarity="+Convert.ToDouble(mainScore).ToString("0.000",System.Globalization.CultureInfo.InvariantCulture):"")+": "+brief(part["choices"]));
                     }
                 }
             }

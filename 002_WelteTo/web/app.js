@@ -20,7 +20,7 @@
     if (message.ok === true) waiting.resolve(message.result); else waiting.reject(new Error(message.error));
   };
   function say(text, error) { $("status").textContent = text || ""; $("status").className = error ? "error" : ""; }
-  function run(work) { return function () { Promise.resolve().then(work).catch(function (e) { say(e.message, true); }); }; }
+  function run(work) { return function () { say(""); Promise.resolve().then(work).catch(function (e) { say(e.message, true); }); }; }
   function session() { return document.querySelector("input[name=session]:checked").value; }
   function host(action, payload) { return send("host", { action: action, session: session(), payload: payload || {} }); }
 
