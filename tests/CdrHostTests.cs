@@ -89,7 +89,7 @@ namespace WelteTo.Tests
             {
                 double width = bounds[2] - bounds[0], height = bounds[1] - bounds[3];
                 Assert.Equal(Math.Round(width * Math.Min(30, 4500 / Math.Max(width, height))), png.Width);
-                Assert.Equal(0, png.GetPixel(png.Width * 7 / 100, png.Height / 2).R + png.GetPixel(png.Width / 3, png.Height / 2).R < 510 ? 0 : 1);
+                Assert.Contains(Enumerable.Range(0, png.Width), x => png.GetPixel(x, png.Height / 2).R < 50);
                 Assert.Equal(255, png.GetPixel(1, 1).R);
             }
             Assert.Single(app.Documents.Cast<Document>());

@@ -112,7 +112,8 @@ namespace WelteTo
             body["machine"] = Machine();
             body["version"] = Program.Version;
             string url = Server() + "/license/" + action;
-            Dictionary<string, object> answer = Json.Object(await Task.Run(() => Send("POST", url, Json.Encode(body))));
+            // Not back onto the caller's thread: RefreshIfDue waits for this on the UI thread.
+            Dictionary<string, object> answer = Json.Object(await Task.Run(() => Send("POST", url, Json.Encode(body))).ConfigureAwait(false));
             if (answer == null) throw new Exception("授权服务没有有效回复。");
             bool granted = Equals(answer.ContainsKey("ok") ? answer["ok"] : null, true);
             lock (gate)
@@ -164,7 +165,7 @@ namespace WelteTo
         public async Task<Dictionary<string, object>> UpdateInfo()
         {
             string url = Server() + "/update/" + product;
-            Dictionary<string, object> info = Json.Object(await Task.Run(() => Send("GET", url, null)));
+            Dictionary<string, object> info = Json.Object(await Task.Run(() => Send("GET", url, null)).ConfigureAwait(false));
             return Json.String(info, "version") == null ? null : info;
         }
 

@@ -164,6 +164,8 @@ namespace WelteTo
             // If a previous worker still holds its copy we cannot overwrite it; use a distinct name.
             try { File.Copy(self, worker, true); }
             catch (IOException) { worker = Path.Combine(dir, "updater-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".exe"); File.Copy(self, worker, true); }
+            // The worker reads the service's address from its own config, so the settings go with it.
+            if (File.Exists(self + ".config")) File.Copy(self + ".config", worker + ".config", true);
             Write(product, new Dictionary<string, object> { { "stage", "starting" } });
             // The argument order must match Worker: [1] product, [2] host pid, [3] current, [4]
             // app. Product and current are unquoted, so they must not contain spaces.
