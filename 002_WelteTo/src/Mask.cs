@@ -24,8 +24,8 @@ namespace WelteTo {
         // The rect {x, y, width, height} resampled to width × height: each output pixel is the
         // area-weighted mean of the source pixels it covers; outside the mask is paper.
         public Mask Normalize(int[] rect, int width, int height) {
-            double[][] across = Weights(rect[0], rect[2], width), down = Weights(rect[1], rect[3], height);
-            int[] firstX = Firsts(rect[0], rect[2], width), firstY = Firsts(rect[1], rect[3], height);
+            int[] firstX, firstY;
+            double[][] across = Weights(rect[0], rect[2], width, out firstX), down = Weights(rect[1], rect[3], height, out firstY);
             var pixels = new byte[width * height];
             for (int row = 0; row < height; row++)
                 for (int col = 0; col < width; col++) {
@@ -41,19 +41,15 @@ namespace WelteTo {
                 }
             return new Mask(width, height, pixels);
         }
-        static int[] Firsts(int start, int length, int count) {
-            var firsts = new int[count];
-            for (int i = 0; i < count; i++) firsts[i] = (int)Math.Floor(start + i * (double)length / count);
-            return firsts;
-        }
         // Output cell i covers [start + i·step, start + (i + 1)·step); each source pixel weighs by
-        // its overlap with that span.
-        static double[][] Weights(int start, int length, int count) {
+        // its overlap with that span; firsts[i] is the first of those source pixels.
+        static double[][] Weights(int start, int length, int count, out int[] firsts) {
             double step = (double)length / count;
             var weights = new double[count][];
+            firsts = new int[count];
             for (int i = 0; i < count; i++) {
                 double a = start + i * step, b = a + step;
-                int first = (int)Math.Floor(a), last = Math.Max(first, (int)Math.Ceiling(b) - 1);
+                int first = firsts[i] = (int)Math.Floor(a), last = Math.Max(first, (int)Math.Ceiling(b) - 1);
                 weights[i] = new double[last - first + 1];
                 for (int s = first; s <= last; s++) weights[i][s - first] = Math.Max(0, Math.Min(b, s + 1) - Math.Max(a, s));
             }
