@@ -50,13 +50,14 @@
     if (status.stage === "downloading" && status.total) text += " " + Math.round(100 * status.done / status.total) + "%";
     $("update").textContent = text + (status.error ? "：" + status.error : "");
     if (["starting", "checking", "downloading", "verifying", "ready", "installing"].indexOf(status.stage) >= 0)
-      setTimeout(run(function () { return host("ping", { weltetoUpdate: "status" }).then(showUpdate); }), 1500);
+      setTimeout(function () { host("ping", { weltetoUpdate: "status" }).then(showUpdate).catch(function (e) { say(e.message, true); }); }, 1500);
   }
   $("auto").onclick = run(function () { return host("ping", { weltetoUpdate: "start" }).then(showUpdate); });
 
   // 文档
   $("capture").onclick = run(function () {
     var scope = $("scope").value;
+    capture = null; $("image").removeAttribute("src");
     say("正在识别…");
     return host("capture", { scope: scope, index: Number($("page").value) - 1 }).then(function (r) {
       if (r.empty) { say("第 " + (r.artboard + 1) + " 页没有可识别的对象。"); return; }
