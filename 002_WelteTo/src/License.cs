@@ -96,7 +96,7 @@ namespace WelteTo
 
         public Task<Dictionary<string, object>> Activate(string code)
         {
-            if (string.IsNullOrEmpty(code) || code.Trim().Length == 0) throw new Exception("请输入激活码。");
+            if (string.IsNullOrWhiteSpace(code)) throw new Exception("请输入激活码。");
             return Call("activate", new Dictionary<string, object> { { "code", code.Trim() } });
         }
 
