@@ -142,12 +142,23 @@ namespace WelteTo
                 {
                     // GetProcessById also throws when the pid no longer exists, which fails the
                     // task the same way.
-                    if (Process.GetProcessById(parent).HasExited) throw new Exception("Illustrator 已退出。");
+                    using (Process host = Process.GetProcessById(parent))
+                        if (host.HasExited) throw new Exception("Illustrator 已退出。");
                     app = Connect();
                     string method = Json.Encode(action);
                     // After percent-escaping, the payload text holds only unreserved ASCII
-                    // characters and %XX sequences before it is embedded in the script.
-                    string data = Json.Encode(Uri.EscapeDataString(Json.Encode(payload)));
+                    // characters and %XX sequences before it is embedded in the script. It is
+                    // escaped in pieces, as the full framework refuses longer texts; a piece never
+                    // ends between the two halves of a surrogate pair.
+                    string text = Json.Encode(payload);
+                    System.Text.StringBuilder escaped = new System.Text.StringBuilder();
+                    for (int at = 0, take; at < text.Length; at += take)
+                    {
+                        take = Math.Min(16384, text.Length - at);
+                        if (char.IsHighSurrogate(text[at + take - 1]) && at + take < text.Length) take--;
+                        escaped.Append(Uri.EscapeDataString(text.Substring(at, take)));
+                    }
+                    string data = Json.Encode(escaped.ToString());
                     // In the script built below, the main source is only evaluated when the
                     // persistent engine does not already hold build 2.4.8, so later calls skip
                     // re-running it. The guard check runs on every call.
