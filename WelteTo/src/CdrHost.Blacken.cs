@@ -7,7 +7,7 @@ namespace WelteTo
         private static void Blacken(dynamic shape, dynamic black)
         {
             int type = shape.Type;
-            if (type == 7)
+            if (type == GroupShape)
             {
                 // 复合形状: 递归到每个子形状以上色。
                 foreach (dynamic sub in shape.Shapes) Blacken(sub, black);

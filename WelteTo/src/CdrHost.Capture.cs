@@ -92,7 +92,7 @@ namespace WelteTo
                 options.ResolutionX = resolution;
                 options.ResolutionY = resolution;
                 options.AntiAliasingType = 1;
-                options.ImageType = 4;
+                options.ImageType = RGBImage;
                 options.Transparent = false;
                 options.Overwrite = true;
                 // Off, so SizeX and SizeY are used exactly as computed.

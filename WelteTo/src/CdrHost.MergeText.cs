@@ -83,7 +83,7 @@ namespace WelteTo {
                 int lineCount = mergedStory.Lines.Count;
                 // Spacing is the span from the top row's baseline to the lowest last baseline,
                 // divided by the gaps between lines. For example, 100 and 40 over 4 lines give 20.
-                if (lineCount > 1 && firstY - bottom > 0) { var ls = (firstY - bottom) / (lineCount - 1); if (ls <= 1296) mergedStory.SetLineSpacing(1, (float)ls); }
+                if (lineCount > 1 && firstY - bottom > 0) { var ls = (firstY - bottom) / (lineCount - 1); if (ls <= 1296) mergedStory.SetLineSpacing(PointLineSpacing, (float)ls); }
                 if (Math.Abs(firstRatio - 1) > 0.001) created.Stretch(firstRatio, 1.0, false);
                 // Stretching and respacing move the text, so its first baseline is put back on the
                 // first box's baseline.

@@ -32,7 +32,7 @@ namespace WelteTo {
         if (overlay) { if (HasBitmap(s)) result.Add(s); }
         else if (OnlyCurves(s) && (double)((g[2] - g[0]) * (g[1] - g[3])) < area * .5) {
           // A failed node-count read keeps the shape.
-          if ((int)s.Type == 3) { try { if ((int)s.Curve.Nodes.Count <= 8) continue; } catch (Exception) { } }
+          if ((int)s.Type == CurveShape) { try { if ((int)s.Curve.Nodes.Count <= 8) continue; } catch (Exception) { } }
           result.Add(s);
         }
       }

@@ -13,18 +13,18 @@ namespace WelteTo
         {
             if (!(bool)shape.Visible || (bool)shape.Locked) throw new Exception("选区含隐藏或锁定对象，请只选中需要恢复的转曲文字。");
             int type = shape.Type;
-            if (type == 7)
+            if (type == GroupShape)
             {
                 foreach (dynamic nested in shape.Shapes) Paths(nested, output);
                 return;
             }
-            if (type == 6) throw new Exception("选区含可编辑文字，请只选择转曲文字。");
+            if (type == TextShape) throw new Exception("选区含可编辑文字，请只选择转曲文字。");
             if (Array.IndexOf(PathShapes, type) < 0) throw new Exception("请只选择转曲文字路径；选区不能包含图片、特效或其他对象。");
             if (shape.PowerClip != null) throw new Exception("请先取消图框精确剪裁（PowerClip）后只选择文字。");
             // Shapes with no fill and no outline are skipped without error.
             if ((int)shape.Fill.Type == 0 && (int)shape.Outline.Type == 0) return;
             var leaf = new Leaf { Shape = shape, Box = Box(shape) };
-            if (type == 3)
+            if (type == CurveShape)
             {
                 dynamic subPaths = shape.Curve.SubPaths;
                 int count = subPaths.Count;

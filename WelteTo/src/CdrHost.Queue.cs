@@ -117,7 +117,7 @@ namespace WelteTo
                 try { shape.Delete(); } catch (Exception) { }
             }
             // This last attempt is returned even if the font still does not hold.
-            return target.CreateArtisticTextWide(x, y, text, 0, 1, family, size);
+            return target.CreateArtisticTextWide(x, y, text, NoLanguage, DefaultCharSet, family, size);
         }
     }
 }

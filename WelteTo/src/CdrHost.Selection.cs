@@ -24,7 +24,7 @@ namespace WelteTo
         static double[] Upright(dynamic shape, string verb)
         {
             int type = (int)shape.Text.Type;
-            if (type != 0 && type != 1) throw new Exception(verb + "暂只支持美术字和段落文本，不支持路径文字。");
+            if (type != ArtisticText && type != ParagraphText) throw new Exception(verb + "暂只支持美术字和段落文本，不支持路径文字。");
             double w, rotation, skew, height, x, y;
             shape.GetMatrix(out w, out rotation, out skew, out height, out x, out y);
             // Off-diagonal terms beyond 0.001 mean rotation or skew; a zero or negative diagonal

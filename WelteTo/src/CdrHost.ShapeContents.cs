@@ -9,8 +9,8 @@ namespace WelteTo
 		private static bool HasBitmap(dynamic shape)
 		{
 			int t = shape.Type;
-			if (t == 5) return true; // cdrBitmapShape
-			if (t == 7) // cdrGroupShape
+			if (t == BitmapShape) return true;
+			if (t == GroupShape)
 			{
 				foreach (var sub in shape.Shapes) if (HasBitmap(sub)) return true;
 			}
@@ -33,8 +33,8 @@ namespace WelteTo
 			// A hidden child fails its whole group.
 			if (!(bool)shape.Visible) return false;
 			int t = shape.Type;
-			if (t == 3) return true; // cdrCurveShape
-			if (t == 7) // cdrGroupShape：全部子形状都是曲线时才算
+			if (t == CurveShape) return true;
+			if (t == GroupShape) // 全部子形状都是曲线时才算
 			{
 				try
 				{

@@ -33,14 +33,14 @@ namespace WelteTo
             // signature.
             if (!(bool)shape.Visible || (bool)shape.Locked) throw new Exception("选区含隐藏或锁定对象，请先解锁并显示。");
             int type = (int)shape.Type;
-            if (type == 6) throw new Exception("请选择图片、转曲文字或包含它们的编组；不要混选可编辑文本。");
+            if (type == TextShape) throw new Exception("请选择图片、转曲文字或包含它们的编组；不要混选可编辑文本。");
             s.Append(type).Append(':');
             s.Append((int)shape.StaticID).Append(':');
             foreach (double v in Box(shape)) s.Append(FormatNumber(v)).Append(',');
             s.Append('|');
-            // Only type 7 is descended into. Children follow the parent's own entry depth-first,
+            // Only groups are descended into. Children follow the parent's own entry depth-first,
             // so order and nesting change the string.
-            if (type == 7) foreach (dynamic child in shape.Shapes) Visit(child, s, ref count);
+            if (type == GroupShape) foreach (dynamic child in shape.Shapes) Visit(child, s, ref count);
         }
 
         static string OverlaySignature(List<object> items)

@@ -43,9 +43,9 @@ namespace WelteTo
                     string txt = Regex.Replace(Plain((string)para.Text), @"[\r\s]+$", "");
                     if (txt.Trim().Length == 0) continue;
                     int al = (int)para.Alignment;
-                    // Any alignment other than 1, 2 or 3 becomes 1; only a nonzero value is
-                    // reported as converted.
-                    if (al != 1 && al != 3 && al != 2) { if (al != 0) anyAlignmentConverted = true; al = 1; }
+                    // Any alignment other than left, right or centre becomes left; only a nonzero
+                    // value is reported as converted.
+                    if (al != LeftAlign && al != CenterAlign && al != RightAlign) { if (al != 0) anyAlignmentConverted = true; al = LeftAlign; }
                     pieces.Add(Tuple.Create((int)para.Start, txt, L, al));
                 }
                 // Frames with fewer than two non-blank lines are left untouched and counted as

@@ -30,7 +30,7 @@ namespace WelteTo
                 throw new Exception("选区含隐藏或锁定对象，请先解锁。");
             }
             int type = (int)((dynamic)shape).Type;
-            if (type == 7)
+            if (type == GroupShape)
             {
                 if (((dynamic)shape).PowerClip != null)
                 {
@@ -41,7 +41,7 @@ namespace WelteTo
                     CollectText(child, output);
                 }
             }
-            else if (type == 6)
+            else if (type == TextShape)
             {
                 int id = (int)((dynamic)shape).StaticID;
                 // Matched by StaticID, so a frame reached twice is kept once.

@@ -6,11 +6,11 @@ namespace WelteTo
     {
         /// <summary>
         /// Each row pairs a language code with a font character set as exactly two values. The
-        /// first row uses code 0.
+        /// first row uses no language and the default character set.
         /// </summary>
         private static readonly int[][] Tagging = new[]
         {
-            new[] { 0, 1 },
+            new[] { NoLanguage, DefaultCharSet },
             new[] { 1028, 136 },
             new[] { 2052, 134 },
             new[] { 1041, 128 },
