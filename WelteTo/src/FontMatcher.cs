@@ -314,7 +314,7 @@ namespace WelteTo {
       if (glyphs == null || df == null) return spans;
       // Metrics are in design units and are scaled to a 1024-unit em; for example, 2048 units per
       // em gives 0.5. Positions come from advance widths only, with no kerning.
-      double scale = 1024f / face.UnitsPerEm, x = 0;
+      double scale = Em / face.UnitsPerEm, x = 0;
       for (int i = 0; i < text.Length; i++) {
         // Low surrogates are skipped so a pair advances only once; its high surrogate has no glyph
         // and takes the missing-glyph advance.

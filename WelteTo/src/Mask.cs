@@ -4,7 +4,7 @@ namespace WelteTo {
     // A grey image of ink on paper: 0 is full ink, 255 is paper, row by row.
     public sealed class Mask {
         // Below this a pixel counts as ink, as in MatchCore's profiles.
-        const int Ink = 170;
+        public const int Ink = 170;
         public readonly int Width, Height;
         public readonly byte[] Pixels;
         public Mask(int width, int height, byte[] pixels) {

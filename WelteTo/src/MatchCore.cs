@@ -79,7 +79,7 @@ namespace WelteTo {
             var profile = new int[h];
             for (int row = 0; row < h; row++)
                 for (int col = 0; col < w; col++)
-                    if (mask.Pixels[row * w + col] < 170) profile[row]++;
+                    if (mask.Pixels[row * w + col] < Mask.Ink) profile[row]++;
             // A new band starts only after at least gap blank rows. Example: h=60 gives gap 3, so
             // ink at rows 10–20 and then from row 24 forms two bands.
             int gap = Math.Max(2, h / 20);
@@ -117,7 +117,7 @@ namespace WelteTo {
             var profile = new int[w];
             for (int col = 0; col < w; col++)
                 for (int row = 0; row < h; row++)
-                    if (mask.Pixels[row * w + col] < 170) profile[col]++;
+                    if (mask.Pixels[row * w + col] < Mask.Ink) profile[col]++;
             var runs = new List<int[]>();
             int start = -1;
             for (int col = 0; col <= w; col++) {
@@ -153,7 +153,7 @@ namespace WelteTo {
                 bool ink = false;
                 if (row < h)
                     for (int col = lane[0]; col <= lane[1]; col++)
-                        if (mask.Pixels[row * w + col] < 170) { ink = true; break; }
+                        if (mask.Pixels[row * w + col] < Mask.Ink) { ink = true; break; }
                 if (ink) {
                     if (start < 0) start = row;
                 } else if (start >= 0) {
@@ -518,7 +518,7 @@ namespace WelteTo {
             for (int c = 0; c < crop.Width; c++) {
                 bool hit = false;
                 for (int r = top; r < bottom && !hit; r++)
-                    if (crop.Pixels[r * crop.Width + c] < 170) hit = true;
+                    if (crop.Pixels[r * crop.Width + c] < Mask.Ink) hit = true;
                 blank[c] = !hit;
             }
             // Searches up to one ink height either side of an estimate.

@@ -147,7 +147,7 @@ internal sealed class Panel:Form {
                 return string.Join("  ",System.Linq.Enumerable.Select(System.Linq.Enumerable.Take(System.Linq.Enumerable.Cast<object>((System.Collections.IEnumerable)v),5),delegate(object o){
                     var d=(Dictionary<string,object>)o;return Json.String(d,"name")+"|"+Json.String(d,"family")+" "+Convert.ToDouble(d["score"]).ToString("0.000",System.Globalization.CultureInfo.InvariantCulture);}));
             };
-            sb.AppendLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+" 1.1.7 fonts="+dict["resolved"]+"/"+dict["requested"]+" seconds="+elapsed.TotalSeconds.ToString("0.0")+(request.ContainsKey("photo")?" photo":""));
+            sb.AppendLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+" "+Program.Version+" fonts="+dict["resolved"]+"/"+dict["requested"]+" seconds="+elapsed.TotalSeconds.ToString("0.0")+(request.ContainsKey("photo")?" photo":""));
             foreach(Dictionary<string,object> row in Json.Array(dict,"lines")){
                 // A row index past the request's lines logs empty text.
                 int index=Convert.ToInt32(row["index"]);string line=index<lines.Length?Json.String((Dictionary<string,object>)lines[index],"text"):"";
@@ -183,10 +183,10 @@ internal sealed class Panel:Form {
             if(method=="shop"||method=="website"){Deliver(new{id=id,ok=true,result=new Dictionary<string,object>{{"opened",method=="shop"?License.OpenShop():License.OpenWebsite()}}});return;}
             object hosted;
             if(method=="host"&&Json.String(p,"action")=="ping"&&p.TryGetValue("payload",out hosted)&&hosted is Dictionary<string,object>&&Json.String((Dictionary<string,object>)hosted,"weltetoUpdate")!=null){
-                Deliver(new{id=id,ok=true,result=Updater.Request(Json.String((Dictionary<string,object>)hosted,"weltetoUpdate"),"welteto-cdr","1.1.7",hostProcess,"CorelDRAW")});return;
+                Deliver(new{id=id,ok=true,result=Updater.Request(Json.String((Dictionary<string,object>)hosted,"weltetoUpdate"),"welteto-cdr",Program.Version,hostProcess,"CorelDRAW")});return;
             }
             if(method=="update"){
-                string action=Json.String(p,"action");object result=action=="check"?(await license.CheckUpdate("1.1.7")):(action=="open"?(object)new Dictionary<string,object>{{"opened",license.OpenUpdate()}}:null);
+                string action=Json.String(p,"action");object result=action=="check"?(await license.CheckUpdate(Program.Version)):(action=="open"?(object)new Dictionary<string,object>{{"opened",license.OpenUpdate()}}:null);
                 if(result==null)throw new Exception("不支持的更新操作。");Deliver(new{id=id,ok=true,result=result});return;
             }
             if(busy)throw new Exception("请等待当前操作完成。");
