@@ -592,7 +592,7 @@ namespace WelteTo {
         var finalReadings = new Dictionary<string, string>();
         // Only the 80 best preliminary scores get the slower detailed comparison.
         var finalists = preliminary.OrderByDescending(c => c.Item2).Take(80).ToArray();
-        var tops = new Best[finalists.Length]; var tread = new string[finalists.Length];
+        var tops = new Best[finalists.Length]; var topReadings = new string[finalists.Length];
         Parallel.For(0, finalists.Length, Cores, n => {
           var candidate = finalists[n]; string name = resolved[candidate.Item1].Key; Best top = null; string topReading = null;
           foreach (string value in texts) {
@@ -614,20 +614,19 @@ namespace WelteTo {
                 };
                 var normalRender = low < 1 ? weighted(tw, 48) : (bold ? MatchCore.Emboldened(rendered) : rendered);
                 score = Math.Max(score, Mask.Similarity(target, normalRender));
-                var coloured = weighted(Width(drawn.Bounds, 96, 1920, 32), 96);
-                var rendered96 = coloured;
+                var rendered96 = weighted(Width(drawn.Bounds, 96, 1920, 32), 96);
                 var runs96 = MatchCore.InkRuns(rendered96);
                 // 墨迹段数不同时，合并多余的段后按目标的段位置重排候选。
-                var extrusion = MatchCore.Merged(runs96, targetRuns.Count) ?? (MatchCore.Merged(targetRuns, runs96.Count) != null ? runs96 : null);
-                // The reference runs always end up with the same count as extrusion, merged from
+                var mergedRuns = MatchCore.Merged(runs96, targetRuns.Count) ?? (MatchCore.Merged(targetRuns, runs96.Count) != null ? runs96 : null);
+                // The reference runs always end up with the same count as mergedRuns, merged from
                 // the target's runs when needed.
-                var comparedRuns = extrusion == null ? null : extrusion.Count == targetRuns.Count ? targetRuns : MatchCore.Merged(targetRuns, extrusion.Count);
-                if (extrusion != null && comparedRuns != null) {
-                  var reflowed = half(MatchCore.Reflow(rendered96, extrusion, target96.Width, comparedRuns));
+                var comparedRuns = mergedRuns == null ? null : mergedRuns.Count == targetRuns.Count ? targetRuns : MatchCore.Merged(targetRuns, mergedRuns.Count);
+                if (mergedRuns != null && comparedRuns != null) {
+                  var reflowed = half(MatchCore.Reflow(rendered96, mergedRuns, target96.Width, comparedRuns));
                   score = Math.Max(score, Mask.Similarity(targetHalf, reflowed));
                   // The forgiving score carries a 0.02 penalty and the gapless score carries 0.03,
                   // so they replace the direct score only when clearly higher.
-                  var boundedScore = MatchCore.Forgiving(targetHalf, reflowed, extrusion, comparedRuns, (double)targetHalf.Width / target96.Width); if (boundedScore != null) score = Math.Max(score, boundedScore.Value - 0.02);
+                  var boundedScore = MatchCore.Forgiving(targetHalf, reflowed, mergedRuns, comparedRuns, (double)targetHalf.Width / target96.Width); if (boundedScore != null) score = Math.Max(score, boundedScore.Value - 0.02);
                 }
                 var compact = MatchCore.Compacted(rendered96);
                 if (gaplessTarget != null && compact != null)
@@ -639,12 +638,12 @@ namespace WelteTo {
             } catch (ArgumentException) { } catch (ExternalException) { }
             finally { if (drawn != null) drawn.Path.Dispose(); }
           }
-          tops[n] = top; tread[n] = topReading;
+          tops[n] = top; topReadings[n] = topReading;
         });
         // Finalists are visited in preliminary-score order and the list is cut back to five after
         // each insertion. finalReadings keeps the reading of every name ever inserted, including
         // names trimmed later.
-        for (int n = 0; n < finalists.Length; n++) { var name = resolved[finalists[n].Item1].Key; var t = tops[n]; var reading = tread[n]; if (t != null && (best.Count < 5 || t.Score > best[best.Count-1].Score)) { finalReadings[name] = reading; best.Add(t); best = best.OrderByDescending(b => b.Score).Take(5).ToList(); } }
+        for (int n = 0; n < finalists.Length; n++) { var name = resolved[finalists[n].Item1].Key; var t = tops[n]; var reading = topReadings[n]; if (t != null && (best.Count < 5 || t.Score > best[best.Count-1].Score)) { finalReadings[name] = reading; best.Add(t); best = best.OrderByDescending(b => b.Score).Take(5).ToList(); } }
         string topFamily;
         // 与首选分差在 0.03 内的同族候选，再以 160px 整行重排比较一次，只调整它们之间的分数。
         if (best.Count > 0 && families.TryGetValue(best[0].Name, out topFamily)) {

@@ -290,28 +290,28 @@ namespace WelteTo {
                 int left = Math.Max(0, (int)(Math.Min(anchor[0], origin) * scale) - 1);
                 int right = Math.Min(a.Width,
                     (int)Math.Ceiling(Math.Max(anchor[1], origin + run[1] - run[0]) * scale) + 1);
-                long differ = 0, occupied = 0;
+                long shared = 0, occupied = 0;
                 for (int row = 0; row < a.Height; row++)
                     for (int col = left; col < Math.Max(left, right); col++) {
                         int aa = 255 - a.Pixels[row * a.Width + col];
                         int bb = 255 - b.Pixels[row * b.Width + col];
-                        differ += Math.Min(aa, bb);
+                        shared += Math.Min(aa, bb);
                         occupied += Math.Max(aa, bb);   // same correction as Overlap
                     }
-                pairs.Add(new[] { differ, occupied });
+                pairs.Add(new[] { shared, occupied });
             }
             // An empty window counts as a perfect 1, so it is never the one dropped.
-            Func<long[], double> gap = p => p[1] > 0
+            Func<long[], double> fit = p => p[1] > 0
                 ? (double)p[0] / p[1] : 1;
             int worst = 0;                               // the one column allowed to miss
-            for (int i = 1; i < pairs.Count; i++) if (gap(pairs[i]) < gap(pairs[worst])) worst = i;
-            long sumDiffer = 0, sumOccupied = 0;
+            for (int i = 1; i < pairs.Count; i++) if (fit(pairs[i]) < fit(pairs[worst])) worst = i;
+            long sumShared = 0, sumOccupied = 0;
             for (int i = 0; i < pairs.Count; i++) if (i != worst) {
-                sumDiffer += pairs[i][0]; sumOccupied += pairs[i][1];
+                sumShared += pairs[i][0]; sumOccupied += pairs[i][1];
             }
             // This is null when every remaining window is blank.
             if (sumOccupied <= 0) return null;
-            return (double)sumDiffer / sumOccupied;
+            return (double)sumShared / sumOccupied;
         }
         static readonly int[] Dots = { 0x00B7, 0x30FB, 0x2022, 0x2027, 0x2219, 0x22C5, 0xFF65 };
         static readonly int[] Dashes = { 0x002D, 0x2012, 0x2013, 0x2014, 0x2015, 0xFF0D };
@@ -400,13 +400,13 @@ namespace WelteTo {
         /// is shared or both are blank. b must have at least as many pixels as a.
         /// </summary>
         public static double Overlap(Mask a, Mask b) {
-            long differ = 0, occupied = 0;
+            long shared = 0, occupied = 0;
             for (int i = 0; i < a.Pixels.Length; i++) {
                 int x = 255 - a.Pixels[i], y = 255 - b.Pixels[i];
-                differ += Math.Min(x, y);
+                shared += Math.Min(x, y);
                 occupied += Math.Max(x, y);
             }
-            return occupied <= 0 ? 0 : (double)differ / occupied;
+            return occupied <= 0 ? 0 : (double)shared / occupied;
         }
         public enum Script { Han, Latin, Neutral }
         // Han here is the CJK Extension A and Unified Ideographs block range.
