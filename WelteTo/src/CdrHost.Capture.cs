@@ -20,18 +20,18 @@ namespace WelteTo
             // one is stored only after the file exists.
             snapshots.Remove(mode);
             string scope = Json.String(p, "scope");
-            int artboard = -1;
-            int artboards = 0;
+            int page = -1;
+            int pages = 0;
             string name = null;
             if (scope == "artboard" || scope == "document")
             {
-                var empty = PageShapes(doc, p, overlay, out artboard, out artboards, out name);
+                var shapes = PageShapes(doc, p, overlay, out page, out pages, out name);
                 // An empty page returns a result instead of throwing.
-                if (empty.Count == 0)
-                    return new Dictionary<string, object> { { "empty", true }, { "artboard", artboard }, { "artboards", artboards }, { "name", name }, { "unit", "页面" }, { "mode", mode } };
+                if (shapes.Count == 0)
+                    return new Dictionary<string, object> { { "empty", true }, { "artboard", page }, { "artboards", pages }, { "name", name }, { "unit", "页面" }, { "mode", mode } };
                 doc.ClearSelection();
-                empty[0].CreateSelection();
-                for (int idShape = 1; idShape < empty.Count; idShape++) empty[idShape].AddToSelection();
+                shapes[0].CreateSelection();
+                for (int idShape = 1; idShape < shapes.Count; idShape++) shapes[idShape].AddToSelection();
             }
             var clock = Stopwatch.StartNew();
             StringBuilder times = new StringBuilder();
@@ -117,7 +117,7 @@ namespace WelteTo
             string token = DateTime.UtcNow.Ticks + "-" + new Random().Next(1000000);
             snapshots[mode] = new Snapshot { Doc = doc, Items = items, Leaves = leaves, Frame = frame, Signature = signature, Token = token, Overlay = overlay };
             var info = new Dictionary<string, object> { { "token", token }, { "bounds", frame }, { "count", items.Count }, { "path", path }, { "mode", mode } };
-            if (artboard >= 0) { info["artboard"] = artboard; info["artboards"] = artboards; info["name"] = name; info["unit"] = "页面"; }
+            if (page >= 0) { info["artboard"] = page; info["artboards"] = pages; info["name"] = name; info["unit"] = "页面"; }
             return info;
         }
     }

@@ -49,8 +49,8 @@ namespace WelteTo {
 			// unless it holds exactly four items, while a bad item throws.
 			if (src == null || v is string)
 				return null;
-			var z = src.Cast<object>().Select(Number).ToArray();
-			return z.Length == 4 ? z : null;
+			var values = src.Cast<object>().Select(Number).ToArray();
+			return values.Length == 4 ? values : null;
 		}
 	}
 }

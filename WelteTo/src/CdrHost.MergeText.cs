@@ -20,10 +20,10 @@ namespace WelteTo {
                 double[] box = Box(s);
                 records.Add(new Source { Shape = s, Story = story, Text = text, Lines = lines, Box = box, Left = lines[0].Left, Baseline = lines[0].Y, LastBaseline = lines[lines.Count - 1].Y, Height = Math.Max(1, box[1] - box[3]), Size = (float)story.Characters.Item(1).Size, ScaleX = scale[0], ScaleY = scale[1], Index = i });
             }
-            var firstRatio = (double)records[0].ScaleX / records[0].ScaleY;
+            var firstRatio = records[0].ScaleX / records[0].ScaleY;
             // Every box's horizontal-to-vertical scale ratio must be within 1% of the first box's
             // ratio.
-            foreach (var r in records) if (Math.Abs((double)r.ScaleX / r.ScaleY / firstRatio - 1) > 0.01) throw new Exception("选中文本框的横向缩放不同，请先统一后再合并。");
+            foreach (var r in records) if (Math.Abs(r.ScaleX / r.ScaleY / firstRatio - 1) > 0.01) throw new Exception("选中文本框的横向缩放不同，请先统一后再合并。");
             records = records.OrderByDescending(r => r.Baseline).ThenBy(r => r.Left).ThenBy(r => r.Index).ToList();
             var rows = new List<List<Source>>(); var rowBase = new List<double>(); var rowHeight = new List<double>(); var rowBottom = new List<double>();
             foreach (var r in records) {

@@ -24,13 +24,13 @@ namespace WelteTo {
         // Shapes whose properties throw are skipped.
         try { if (!(bool)s.Visible || (bool)s.Locked || !(bool)s.Layer.Visible || !(bool)s.Layer.Editable || (bool)s.Layer.IsGuidesLayer || (bool)s.Layer.IsDesktopLayer) continue; }
         catch (Exception) { continue; }
-        dynamic g = Box(s);
+        double[] g = Box(s);
         double cx = (g[0] + g[2]) / 2, cy = (g[1] + g[3]) / 2;
         // Boxes are left, top, right, bottom with top above bottom; only shapes centred on the
         // page pass.
         if (cx < box[0] || cx > box[2] || cy > box[1] || cy < box[3]) continue;
         if (overlay) { if (HasBitmap(s)) result.Add(s); }
-        else if (OnlyCurves(s) && (double)((g[2] - g[0]) * (g[1] - g[3])) < area * .5) {
+        else if (OnlyCurves(s) && (g[2] - g[0]) * (g[1] - g[3]) < area * .5) {
           // A failed node-count read keeps the shape.
           if ((int)s.Type == CurveShape) { try { if ((int)s.Curve.Nodes.Count <= 8) continue; } catch (Exception) { } }
           result.Add(s);

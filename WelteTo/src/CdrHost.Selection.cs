@@ -25,13 +25,13 @@ namespace WelteTo
         {
             int type = (int)shape.Text.Type;
             if (type != ArtisticText && type != ParagraphText) throw new Exception(verb + "暂只支持美术字和段落文本，不支持路径文字。");
-            double w, rotation, skew, height, x, y;
-            shape.GetMatrix(out w, out rotation, out skew, out height, out x, out y);
+            double scaleX, rotation, skew, scaleY, x, y;
+            shape.GetMatrix(out scaleX, out rotation, out skew, out scaleY, out x, out y);
             // Off-diagonal terms beyond 0.001 mean rotation or skew; a zero or negative diagonal
             // means mirrored text, so only upright text returns its two scales.
-            if (Math.Abs(rotation) > 0.001 || Math.Abs(skew) > 0.001 || w <= 0 || height <= 0)
+            if (Math.Abs(rotation) > 0.001 || Math.Abs(skew) > 0.001 || scaleX <= 0 || scaleY <= 0)
                 throw new Exception("请先将旋转、倾斜或镜像文字调整为水平后再" + verb + "。");
-            return new[] { w, height };
+            return new[] { scaleX, scaleY };
         }
     }
 }

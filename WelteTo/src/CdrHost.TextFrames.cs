@@ -21,33 +21,33 @@ namespace WelteTo
             return lines;
         }
 
-        private static void CollectText(object shape, List<object> output)
+        private static void CollectText(dynamic shape, List<object> output)
         {
             // Tested before the type, so a hidden or locked object inside a group rejects the
             // whole selection.
-            if (!(bool)((dynamic)shape).Visible || (bool)((dynamic)shape).Locked)
+            if (!(bool)shape.Visible || (bool)shape.Locked)
             {
                 throw new Exception("选区含隐藏或锁定对象，请先解锁。");
             }
-            int type = (int)((dynamic)shape).Type;
+            int type = (int)shape.Type;
             if (type == GroupShape)
             {
-                if (((dynamic)shape).PowerClip != null)
+                if (shape.PowerClip != null)
                 {
                     throw new Exception("请只选择可编辑文本框，不能包含图框精确剪裁。");
                 }
-                foreach (dynamic child in ((dynamic)shape).Shapes)
+                foreach (dynamic child in shape.Shapes)
                 {
                     CollectText(child, output);
                 }
             }
             else if (type == TextShape)
             {
-                int id = (int)((dynamic)shape).StaticID;
+                int id = (int)shape.StaticID;
                 // Matched by StaticID, so a frame reached twice is kept once.
-                foreach (object existing in output)
+                foreach (dynamic existing in output)
                 {
-                    if (id == (int)((dynamic)existing).StaticID)
+                    if (id == (int)existing.StaticID)
                     {
                         return;
                     }
