@@ -11,7 +11,7 @@ using System.Threading;
 
 namespace WelteTo
 {
-    // Self-update separated from the Illustrator host process. The host only launches a small
+    // Self-update separated from the host process. The host only launches a small
     // worker (a copy of this app) and keeps working. The worker downloads the package, verifies
     // size + SHA-256, waits for the host process to exit, and then runs the package's
     // install.ps1, elevated.
