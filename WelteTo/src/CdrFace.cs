@@ -1,5 +1,3 @@
-using System.Drawing.Text;
-
 namespace WelteTo
 {
     // One font face advertised by a CDR.

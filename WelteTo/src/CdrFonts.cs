@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Collections.Generic;
-using System.Web.Script.Serialization;
 using System.Linq;
 using System.Runtime.InteropServices;
 

@@ -2,14 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO.Compression;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Runtime.CompilerServices;
-using System.Web.Script.Serialization;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using WelteTo;
 
 namespace WelteTo {
 	public sealed partial class CdrHost {

@@ -1,10 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Linq;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using System.Windows.Forms;
 
 namespace WelteTo {
   public sealed partial class CdrHost {

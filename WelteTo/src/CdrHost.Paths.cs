@@ -1,9 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using System.Web.Script.Serialization;
 
 namespace WelteTo
 {

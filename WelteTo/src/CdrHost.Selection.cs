@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Dynamic;
-using System.IO.Compression;
-using System.Web.Script.Serialization;
 
 namespace WelteTo
 {

@@ -1,6 +1,3 @@
-using System;
-using System.Drawing;
-
 namespace WelteTo
 {
 	public sealed partial class CdrHost

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Text;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace WelteTo
 {
